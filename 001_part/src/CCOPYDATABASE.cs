@@ -1,0 +1,391 @@
+using MLCore;
+using global::System;
+using global::System.Collections;
+using global::System.Collections.Generic;
+using global::System.Collections.Specialized;
+using global::System.ComponentModel;
+using global::System.Data;
+using global::System.Diagnostics;
+using Microsoft.SqlServer.Management.Smo;
+
+public partial class CCOPYDATABASE : IDisposable
+{
+    private void CopyElemTable(Microsoft.SqlServer.Management.Smo.Table pTableSrc)
+    {
+        // System tables are never copied or altered.
+        if (pTableSrc.IsSystemObject)
+        {
+            return;
+        }
+        TableCollection tables = mpDatabaseDest.Tables;
+        Table table = tables[pTableSrc.Name, pTableSrc.Schema];
+        if (table == null)
+        {
+            ScriptingOptions options = new ScriptingOptions();
+
+            options.NoCollation = true;
+            // WithDependencies can pull referenced objects into the script. IncludeIfNotExists
+            // guards each CREATE, so objects already in the destination are left alone rather than
+            // failing the batch.
+            options.WithDependencies = true;
+            options.IncludeIfNotExists = true;
+            options.ExtendedProperties = false;
+            options.ContinueScriptingOnError = true;
+            options.ChangeTracking = true;
+            options.DriPrimaryKey = true;
+            options.DriIndexes = true;
+            StringCollection creationTableScript = pTableSrc.Script(options);
+            mpDatabaseDest.ExecuteNonQuery(creationTableScript);
+            // The table is looked up again after the script runs. If it is still absent, a warning
+            // is raised. Only tables found at this point are recorded in mpTables.
+            if (mpDatabaseDest.Tables[pTableSrc.Name, pTableSrc.Schema] == null)
+            {
+                SetWarningMsg(pTableSrc.Name, false);
+            }
+            else
+            {
+                this.mpTables.Add(pTableSrc);
+            }
+        }
+        else
+        {
+            IEnumerator enumerator;
+            Microsoft.SqlServer.Management.Smo.Table table2;
+            Microsoft.SqlServer.Management.Smo.Column sourceColumn;
+            enumerator = pTableSrc.Columns.GetEnumerator();
+            try
+            {
+                while (enumerator.MoveNext())
+                {
+                    sourceColumn = (Column)enumerator.Current;
+                    table2 = mpDatabaseDest.Tables[pTableSrc.Name, pTableSrc.Schema];
+                    // A column counts as present only on an exact, case-sensitive name match.
+                    // Columns already in the destination are never altered to match the source.
+                    if (this.ExistColumn(sourceColumn.Name, table2.Columns) == 0)
+                    {
+                        // The new column copies the source column's data type, computed, identity,
+                        // default, rule, nullability and replication settings.
+                        Microsoft.SqlServer.Management.Smo.Column res = new Microsoft.SqlServer.Management.Smo.Column(table2, sourceColumn.Name, sourceColumn.DataType);
+                        res.Collation = sourceColumn.Collation;
+                        res.Computed = sourceColumn.Computed;
+                        res.ComputedText = sourceColumn.ComputedText;
+                        res.Identity = sourceColumn.Identity;
+                        res.Default = sourceColumn.Default;
+                        res.DefaultSchema = sourceColumn.DefaultSchema;
+                        res.IdentityIncrement = sourceColumn.IdentityIncrement;
+                        res.IdentitySeed = sourceColumn.IdentitySeed;
+                        res.IsPersisted = sourceColumn.IsPersisted;
+                        res.NotForReplication = sourceColumn.NotForReplication;
+                        res.Nullable = sourceColumn.Nullable;
+                        res.RowGuidCol = sourceColumn.RowGuidCol;
+                        res.Rule = sourceColumn.Rule;
+                        res.RuleSchema = sourceColumn.RuleSchema;
+                        table2.Columns.Add(res);
+                        // Alter runs once per added column, so each missing column goes to the
+                        // server on its own. If a later one fails, the earlier ones stay added.
+                        table2.Alter();
+                    }
+                }
+            }
+            finally
+            {
+                IDisposable disposable = enumerator as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+        }
+    }
+
+    private void CopyElemDataTypes( string pName)
+    {
+        ScriptingOptions options;
+        // The type is looked up by name alone in the source database.
+        UserDefinedDataType sourceObject = mpDatabaseSrc.UserDefinedDataTypes[pName];
+        options = null;
+        StringCollection creationScript = null;
+        options = new ScriptingOptions();
+        // Bindings includes any rules and defaults bound to the type in the script.
+        options.Bindings = true;
+        options.IncludeIfNotExists = true;
+        options.WithDependencies = true;
+        options.ExtendedProperties = false;
+        options.ContinueScriptingOnError = true;
+        creationScript = sourceObject.Script(options);
+        mpDatabaseDest.ExecuteNonQuery(creationScript);
+    }
+
+    private void CopyIndexes()
+    {
+        TableCollection tables = mpDatabaseSrc.Tables;
+        IEnumerator enumerator;
+        IEnumerator enumerator2 = tables.GetEnumerator();
+        try
+        {
+            while (enumerator2.MoveNext())
+            {
+                Microsoft.SqlServer.Management.Smo.Table current = (Microsoft.SqlServer.Management.Smo.Table)enumerator2.Current;
+                // System tables are skipped, so their indexes are never copied.
+                if (!current.IsSystemObject)
+                {
+                    enumerator = current.Indexes.GetEnumerator();
+                    try
+                    {
+                        while (enumerator.MoveNext())
+                        {
+                            Microsoft.SqlServer.Management.Smo.Index index;
+                            index = (Microsoft.SqlServer.Management.Smo.Index)enumerator.Current;
+                            CopyElemIndex(index, current);
+                        }
+                    }
+                    finally
+                    {
+                        IDisposable disposable = enumerator as IDisposable;
+                        if (disposable != null)
+                        {
+                            disposable.Dispose();
+                        }
+                    }
+                }
+            }
+        }
+        finally
+        {
+            IDisposable disposable2 = enumerator2 as IDisposable;
+            if (disposable2 != null)
+            {
+                disposable2.Dispose();
+            }
+        }
+    }
+
+    private void CopyForeignkeys()
+    {
+        TableCollection tables = mpDatabaseSrc.Tables;
+        IEnumerator enumerator;
+        IEnumerator enumerator2 = tables.GetEnumerator();
+        try
+        {
+            while (enumerator2.MoveNext())
+            {
+                Microsoft.SqlServer.Management.Smo.Table current = (Microsoft.SqlServer.Management.Smo.Table)enumerator2.Current;
+                // System tables are skipped, so their foreign keys are never copied.
+                if (!current.IsSystemObject)
+                {
+                    enumerator = current.ForeignKeys.GetEnumerator();
+                    try
+                    {
+                        while (enumerator.MoveNext())
+                        {
+                            Microsoft.SqlServer.Management.Smo.ForeignKey foreignKey;
+                            foreignKey = (Microsoft.SqlServer.Management.Smo.ForeignKey)enumerator.Current;
+                            CopyElemForeignKey(foreignKey, current);
+                        }
+                    }
+                    finally
+                    {
+                        IDisposable disposable = enumerator as IDisposable;
+                        if (disposable != null)
+                        {
+                            disposable.Dispose();
+                        }
+                    }
+                }
+            }
+        }
+        finally
+        {
+            IDisposable disposable2 = enumerator2 as IDisposable;
+            if (disposable2 != null)
+            {
+                disposable2.Dispose();
+            }
+        }
+    }
+
+    private void CopyElemCheck(Microsoft.SqlServer.Management.Smo.Check pCheckSrc, Microsoft.SqlServer.Management.Smo.Table pTableSrc)
+    {
+        StringCollection creationScript = null;
+        // The destination table must already exist under the same name and schema. A check is
+        // scripted only when the destination table has no check with that name.
+        if (mpDatabaseDest.Tables[pTableSrc.Name, pTableSrc.Schema].Checks[pCheckSrc.Name] == null)
+        {
+            creationScript = pCheckSrc.Script();
+            mpDatabaseDest.ExecuteNonQuery(creationScript);
+        }
+    }
+
+    private bool IsSystemTable( string sNameTable)
+    {
+        bool flag;
+        // Only names of at least two characters that start with lowercase "cb" count. The
+        // comparison is ordinal, so "CB" does not match.
+        if (sNameTable.Length >= 2 && sNameTable.Substring(0, 2) == "cb")
+        {
+            flag = true;
+        }
+        else
+        {
+            flag = false;
+        }
+        return flag;
+    }
+
+    private void ExecuteScriptWithDependencies(UrnCollection oUrnCol)
+    {
+        Scripter scripter = null;
+        Microsoft.SqlServer.Management.Smo.DependencyTree tree;
+        Microsoft.SqlServer.Management.Smo.DependencyWalker walker = null;
+        Microsoft.SqlServer.Management.Smo.DependencyCollection dependencies = null;
+        UrnCollection urns = null;
+        IEnumerator enumerator = null;
+        DependencyCollectionNode current;
+        StringCollection commandCol = null;
+        // An empty URN collection does nothing: no scripter is created and no script runs.
+        if (oUrnCol.Count > 0)
+        {
+            // The scripter is bound to the source server, so dependencies are found and scripted
+            // from the source, while the result runs against the destination.
+            scripter = new Scripter(mpServerSrc);
+            scripter.Options = new ScriptingOptions();
+            scripter.Options.IncludeIfNotExists = true;
+            scripter.Options.ExtendedProperties = false;
+            scripter.Options.ContinueScriptingOnError = true;
+            // Passing true asks for the objects these URNs depend on. The walker then lists them
+            // so that each object comes after the ones it references, letting every CREATE find
+            // its dependencies already in the destination.
+            tree = scripter.DiscoverDependencies(oUrnCol, true);
+            walker = new Microsoft.SqlServer.Management.Smo.DependencyWalker();
+            dependencies = walker.WalkDependencies(tree);
+            urns = new UrnCollection();
+            enumerator = dependencies.GetEnumerator();
+            try
+            {
+                while (enumerator.MoveNext())
+                {
+                    current = (DependencyCollectionNode)enumerator.Current;
+                    urns.Add(current.Urn);
+                }
+            }
+            finally
+            {
+                IDisposable disposable = enumerator as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+            commandCol = scripter.Script(urns);
+            mpDatabaseDest.ExecuteNonQuery(commandCol);
+        }
+    }
+
+    private void CopyElemDefaultConstraint(Microsoft.SqlServer.Management.Smo.DefaultConstraint pDefaultConstraintSrc, Microsoft.SqlServer.Management.Smo.Table pTableDest, string pColumnName)
+    {
+        ScriptingOptions options = null;
+        Microsoft.SqlServer.Management.Smo.DefaultConstraint constraint;
+        StringCollection creationScript = null;
+        // If the named column is not in the destination table, nothing is scripted.
+        Microsoft.SqlServer.Management.Smo.Column column = pTableDest.Columns[pColumnName];
+        if (column != null)
+        {
+            constraint = column.DefaultConstraint;
+            // A default constraint that already has text is kept. The source default is scripted
+            // only when the column has none or its text is empty.
+            if ((constraint != null) && (constraint.Text.Length != 0))
+            {
+                return;
+            }
+            options = new ScriptingOptions();
+            options.IncludeIfNotExists = true;
+            options.ExtendedProperties = false;
+            options.ContinueScriptingOnError = true;
+            creationScript = pDefaultConstraintSrc.Script(options);
+            mpDatabaseDest.ExecuteNonQuery(creationScript);
+        }
+    }
+
+    private void SetWarningsCryptedObjects(StringCollection oCrypedCol)
+    {
+        StringEnumerator enumerator = oCrypedCol.GetEnumerator();
+        try
+        {
+            while (enumerator.MoveNext())
+            {
+                string current;
+                current = enumerator.Current;
+                // true marks the warning as being about an encrypted object, unlike the
+                // copy-failure warning, which passes false.
+                SetWarningMsg(current, true);
+            }
+        }
+        finally
+        {
+            IDisposable disposable = enumerator as IDisposable;
+            if (disposable != null)
+            {
+                disposable.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns 1 when a column with this exact name exists and 0 otherwise, including for an empty
+    /// collection.
+    /// </summary>
+    private int ExistColumn(string pName, ColumnCollection pColumns)
+    {
+        IEnumerator enumerator = null;
+        IDisposable disposable;
+        Microsoft.SqlServer.Management.Smo.Column current = null;
+        enumerator = pColumns.GetEnumerator();
+        try
+        {
+            while (enumerator.MoveNext())
+            {
+                current = (Column)enumerator.Current;
+                if (current.Name == pName)
+                {
+                    // Returning here still runs the finally block, so the enumerator is disposed.
+                    return 1;
+                }
+            }
+        }
+        finally
+        {
+            disposable = enumerator as IDisposable;
+            if (disposable != null)
+            {
+                disposable.Dispose();
+            }
+        }
+        return 0;
+    }
+
+    private unsafe void SetErrorMsg( short nCode,  FAILINFO* pFail)
+    {
+        SetErrorMsg( nCode,  pFail,  "");
+    }
+
+    protected virtual void Dispose(bool bDisposing)
+    {
+        // Resources are released only on the Dispose() path. A call with false does nothing.
+        if (bDisposing)
+        {
+            ReleaseResources();
+        }
+    }
+
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+
+    private Microsoft.SqlServer.Management.Smo.Server mpServerSrc;
+    private Microsoft.SqlServer.Management.Smo.Database mpDatabaseSrc;
+    private Microsoft.SqlServer.Management.Smo.Database mpDatabaseDest;
+    private List<Microsoft.SqlServer.Management.Smo.Table> mpTables;
+    private unsafe CSYNCMEMORYPROCESS* mpSyncMemoryProcess;
+}
