@@ -13,7 +13,7 @@ namespace BrivaDex
 	{
 		// Private variables		
 		private string keyId;
-		private string FixKeyData = "BASE64_KEY_PLACEHOLDER";
+		private string FixKeyData = "iBo32CZeWLppA8/C/rXoxxbjl+zz0/884OjI3cfW+Pg=";
 
 		public LCPEncryption(string key)
 		{
