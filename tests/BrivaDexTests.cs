@@ -55,11 +55,11 @@ public class BrivaDexTests : IDisposable
 			return mPosted.ToString().Split(Environment.NewLine);
 	}
 
-	BrivaDexObj Session(string url, string table, string field, string value)
+	BrivaDexObj Session(string url)
 	{
 		BrivaDexObj dex = new BrivaDexObj();
 		dex.SetURL(url);
-		dex.SetElem(table, field, value);
+		dex.SetElem("Patient", "Name", "Smith");
 		dex.StartSession();
 		return dex;
 	}
@@ -67,7 +67,7 @@ public class BrivaDexTests : IDisposable
 	[Fact]
 	public void StartSession_PostsTheElementsWithTheSessionFields()
 	{
-		Session(mUrl, "Patient", "Name", "Smith");
+		Session(mUrl);
 		WaitForLine("Session.WindowsUserID=");
 		Assert.Equal("Patient.Name=Smith", Posted()[0]);
 		Assert.StartsWith("Session.StationID=", Posted()[1]);
@@ -77,7 +77,7 @@ public class BrivaDexTests : IDisposable
 	[Fact]
 	public void CloseSession_PostsTheSessionIdToLogout()
 	{
-		BrivaDexObj dex = Session(mUrl, "Patient", "Name", "Smith");
+		BrivaDexObj dex = Session(mUrl);
 		WaitForLine("Session.SessionID=");
 		dex.CloseSession();
 		WaitForLine("LOGOUT ");
@@ -88,10 +88,10 @@ public class BrivaDexTests : IDisposable
 	public void GetLastError_TellsWhyAPostFailed_AndIsEmptyOnceOneWentThrough()
 	{
 		HttpPostRequest.SetHttpErr(string.Empty);
-		BrivaDexObj dex = Session("http://127.0.0.1:" + FreePort(), "Patient", "Name", "Smith");
+		BrivaDexObj dex = Session("http://127.0.0.1:" + FreePort());
 		WaitFor(() => dex.GetLastError().Length > 0);
 		Assert.Contains("Connection refused", dex.GetLastError());
-		Session(mUrl, "Patient", "Name", "Smith");
+		Session(mUrl);
 		WaitFor(() => dex.GetLastError().Length == 0);
 		Assert.Equal("Patient.Name=Smith", Posted()[0]);
 	}
