@@ -10,11 +10,10 @@ using System.Text.RegularExpressions;
 
 namespace Microsoft.SqlServer.Management.Smo;
 
+// Nothing here asks a server or a database for its name, so neither keeps it.
 public class Server
 {
-    public Server(string name) => Name = name;
-
-    public string Name { get; }
+    public Server(string name) { }
 }
 
 // Options that the stand-in has no use for are plain properties.
@@ -46,11 +45,11 @@ public class UrnCollection : List<SmoObject> { }
 
 public class DataType
 {
-    internal DataType(string name) => Name = name;
+    private readonly string mName;
 
-    public string Name { get; }
+    internal DataType(string name) => mName = name;
 
-    public override string ToString() => Name;
+    public override string ToString() => mName;
 }
 
 public abstract class SmoObject
@@ -214,10 +213,8 @@ public class Database
     private const string N = @"\[([^\]]+)\]", R = N + @"\." + N;
     private const string BuiltInType = @"^(bit|tinyint|smallint|int|bigint|decimal|numeric|money|float|real|date|time|datetime2?|char|varchar|nchar|nvarchar|binary|varbinary|text|ntext|uniqueidentifier|xml)(\((\d+|max)(, ?\d+)?\))?$";
 
-    public Database(Server parent, string name) => (Parent, Name) = (parent, name);
+    public Database(Server parent, string name) { }
 
-    public Server Parent { get; }
-    public string Name { get; }
     public TableCollection Tables { get; } = new TableCollection();
     public SmoCollection<View> Views { get; } = new SmoCollection<View>();
     public SmoCollection<UserDefinedDataType> UserDefinedDataTypes { get; } = new SmoCollection<UserDefinedDataType>();
@@ -417,9 +414,9 @@ public class Database
 
 public class Scripter
 {
-    public Scripter(Server server) => Server = server;
+    // The objects handed to it are scripted from the database that holds them.
+    public Scripter(Server server) { }
 
-    public Server Server { get; }
     public ScriptingOptions Options { get; set; } = new ScriptingOptions();
 
     // Each object's dependencies come before it; parents is what CCOPYDATABASE asks for.
