@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using BrivaDex;
@@ -91,6 +93,13 @@ public class BrivaDexTests : IDisposable
 		BrivaDexObj dex = Session("http://127.0.0.1:" + FreePort());
 		WaitFor(() => dex.GetLastError().Length > 0);
 		Assert.Contains("Connection refused", dex.GetLastError());
+		// Answers that refuse the ping, the token or the post leave no connection open.
+		Assert.False(HttpPostRequest.HttpTestServer(mUrl + "/v2"));
+		HttpPostRequest.HttpMethodPost(mUrl + "/v2/SEND", "Patient.Name=Smith");
+		HttpPostRequest.HttpMethodPost(mUrl + "/v2/LOGOUT", "Patient.Name=Smith");
+		Assert.Contains("(404) Not Found", dex.GetLastError());
+		Assert.Equal(0, IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+			.Count(c => c.RemoteEndPoint.Port == new Uri(mUrl).Port && c.State == TcpState.Established));
 		Session(mUrl);
 		WaitFor(() => dex.GetLastError().Length == 0);
 		Assert.Equal("Patient.Name=Smith", Posted()[0]);

@@ -68,6 +68,7 @@ namespace BrivaDex
 		private string sGUIDSession = string.Empty;
 		private static bool IsServerTest = false;
 		private static bool IsServerOK = false;
+		private static object ServerTestLock = new object();
 
 		// Constructor
 		public BrivaDexObj()
@@ -77,8 +78,9 @@ namespace BrivaDex
 		
 		private void StartSessionAsync(string sElem)
 		{
-			if(!BrivaDexObj.IsServerTest)
-				BrivaDexObj.IsServerOK = TestServerConnexion();
+			lock(BrivaDexObj.ServerTestLock)
+				if(!BrivaDexObj.IsServerTest)
+					BrivaDexObj.IsServerOK = TestServerConnexion();
 			
 			if(BrivaDexObj.IsServerOK)
 			{
@@ -188,10 +190,10 @@ namespace BrivaDex
 		{
 			try
 			{
-				System.Management.ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+				using System.Management.ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
 				foreach(ManagementObject mo in query.Get())
 				{
-				   return mo["UUID"].ToString(); 
+				   using(mo) return mo["UUID"].ToString(); 
 				}
 				return string.Empty;
 			}
@@ -278,8 +280,8 @@ namespace BrivaDex
 				PostData.Write(ByteArray, 0, ByteArray.Length);
 	
 				// Get response
-				HttpWebResponse WebResp = ((HttpWebResponse)WebReq.GetResponse());
-				var Reader = new System.IO.StreamReader(WebResp.GetResponseStream());
+				using HttpWebResponse WebResp = ((HttpWebResponse)WebReq.GetResponse());
+				using var Reader = new System.IO.StreamReader(WebResp.GetResponseStream());
 				var returnvalue = Reader.ReadToEnd();
 				
 				// Finalize.
@@ -293,6 +295,7 @@ namespace BrivaDex
 			}
 	        catch (Exception e)
 	        {
+				(e as WebException)?.Response?.Close();
 				SetHttpErr("{0} Exception caught. " + e.ToString());
 			}
 		}
@@ -342,6 +345,7 @@ namespace BrivaDex
 			}
 			catch (Exception e)
 			{
+				(e as WebException)?.Response?.Close();
 				SetHttpErr("{0} Exception caught. " + e.ToString());
 				return string.Empty;
 			}
@@ -383,6 +387,7 @@ namespace BrivaDex
 			}
 			catch (Exception e)
 			{
+				(e as WebException)?.Response?.Close();
 				HttpPostRequest.SetHttpErr("{0} Exception caught. " + e.ToString());
 				return false;
 			}
