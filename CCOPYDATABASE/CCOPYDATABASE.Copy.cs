@@ -1,9 +1,9 @@
 using MLCore;
-using global::System;
-using global::System.Collections;
-using global::System.Collections.Generic;
-using global::System.Collections.Specialized;
-using global::System.Diagnostics;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Diagnostics;
 using Microsoft.SqlServer.Management.Smo;
 
 public partial class CCOPYDATABASE

@@ -1,16 +1,13 @@
 using MLCore;
-using global::System;
-using global::System.Collections;
-using global::System.Collections.Generic;
-using global::System.Collections.Specialized;
-using global::System.ComponentModel;
-using global::System.Data;
-using global::System.Diagnostics;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using Microsoft.SqlServer.Management.Smo;
 
 public partial class CCOPYDATABASE : IDisposable
 {
-    private void CopyElemTable(Microsoft.SqlServer.Management.Smo.Table pTableSrc)
+    private void CopyElemTable(Table pTableSrc)
     {
         // System tables are never copied or altered.
         if (pTableSrc.IsSystemObject)
@@ -50,8 +47,8 @@ public partial class CCOPYDATABASE : IDisposable
         else
         {
             IEnumerator enumerator;
-            Microsoft.SqlServer.Management.Smo.Table table2;
-            Microsoft.SqlServer.Management.Smo.Column sourceColumn;
+            Table table2;
+            Column sourceColumn;
             enumerator = pTableSrc.Columns.GetEnumerator();
             try
             {
@@ -65,7 +62,7 @@ public partial class CCOPYDATABASE : IDisposable
                     {
                         // The new column copies the source column's data type, computed, identity,
                         // default, rule, nullability and replication settings.
-                        Microsoft.SqlServer.Management.Smo.Column res = new Microsoft.SqlServer.Management.Smo.Column(table2, sourceColumn.Name, sourceColumn.DataType);
+                        Column res = new Column(table2, sourceColumn.Name, sourceColumn.DataType);
                         res.Collation = sourceColumn.Collation;
                         res.Computed = sourceColumn.Computed;
                         res.ComputedText = sourceColumn.ComputedText;
@@ -98,7 +95,7 @@ public partial class CCOPYDATABASE : IDisposable
         }
     }
 
-    private void CopyElemDataTypes( string pName)
+    private void CopyElemDataTypes(string pName)
     {
         ScriptingOptions options;
         // The type is looked up by name alone in the source database.
@@ -125,7 +122,7 @@ public partial class CCOPYDATABASE : IDisposable
         {
             while (enumerator2.MoveNext())
             {
-                Microsoft.SqlServer.Management.Smo.Table current = (Microsoft.SqlServer.Management.Smo.Table)enumerator2.Current;
+                Table current = (Table)enumerator2.Current;
                 // System tables are skipped, so their indexes are never copied.
                 if (!current.IsSystemObject)
                 {
@@ -169,7 +166,7 @@ public partial class CCOPYDATABASE : IDisposable
         {
             while (enumerator2.MoveNext())
             {
-                Microsoft.SqlServer.Management.Smo.Table current = (Microsoft.SqlServer.Management.Smo.Table)enumerator2.Current;
+                Table current = (Table)enumerator2.Current;
                 // System tables are skipped, so their foreign keys are never copied.
                 if (!current.IsSystemObject)
                 {
@@ -178,8 +175,8 @@ public partial class CCOPYDATABASE : IDisposable
                     {
                         while (enumerator.MoveNext())
                         {
-                            Microsoft.SqlServer.Management.Smo.ForeignKey foreignKey;
-                            foreignKey = (Microsoft.SqlServer.Management.Smo.ForeignKey)enumerator.Current;
+                            ForeignKey foreignKey;
+                            foreignKey = (ForeignKey)enumerator.Current;
                             CopyElemForeignKey(foreignKey, current);
                         }
                     }
@@ -204,7 +201,7 @@ public partial class CCOPYDATABASE : IDisposable
         }
     }
 
-    private void CopyElemCheck(Microsoft.SqlServer.Management.Smo.Check pCheckSrc, Microsoft.SqlServer.Management.Smo.Table pTableSrc)
+    private void CopyElemCheck(Check pCheckSrc, Table pTableSrc)
     {
         StringCollection creationScript = null;
         // The destination table must already exist under the same name and schema. A check is
@@ -216,7 +213,7 @@ public partial class CCOPYDATABASE : IDisposable
         }
     }
 
-    private bool IsSystemTable( string sNameTable)
+    private bool IsSystemTable(string sNameTable)
     {
         bool flag;
         // Only names of at least two characters that start with lowercase "cb" count. The
@@ -235,9 +232,9 @@ public partial class CCOPYDATABASE : IDisposable
     private void ExecuteScriptWithDependencies(UrnCollection oUrnCol)
     {
         Scripter scripter = null;
-        Microsoft.SqlServer.Management.Smo.DependencyTree tree;
-        Microsoft.SqlServer.Management.Smo.DependencyWalker walker = null;
-        Microsoft.SqlServer.Management.Smo.DependencyCollection dependencies = null;
+        DependencyTree tree;
+        DependencyWalker walker = null;
+        DependencyCollection dependencies = null;
         UrnCollection urns = null;
         IEnumerator enumerator = null;
         DependencyCollectionNode current;
@@ -256,7 +253,7 @@ public partial class CCOPYDATABASE : IDisposable
             // so that each object comes after the ones it references, letting every CREATE find
             // its dependencies already in the destination.
             tree = scripter.DiscoverDependencies(oUrnCol, true);
-            walker = new Microsoft.SqlServer.Management.Smo.DependencyWalker();
+            walker = new DependencyWalker();
             dependencies = walker.WalkDependencies(tree);
             urns = new UrnCollection();
             enumerator = dependencies.GetEnumerator();
@@ -281,13 +278,13 @@ public partial class CCOPYDATABASE : IDisposable
         }
     }
 
-    private void CopyElemDefaultConstraint(Microsoft.SqlServer.Management.Smo.DefaultConstraint pDefaultConstraintSrc, Microsoft.SqlServer.Management.Smo.Table pTableDest, string pColumnName)
+    private void CopyElemDefaultConstraint(DefaultConstraint pDefaultConstraintSrc, Table pTableDest, string pColumnName)
     {
         ScriptingOptions options = null;
-        Microsoft.SqlServer.Management.Smo.DefaultConstraint constraint;
+        DefaultConstraint constraint;
         StringCollection creationScript = null;
         // If the named column is not in the destination table, nothing is scripted.
-        Microsoft.SqlServer.Management.Smo.Column column = pTableDest.Columns[pColumnName];
+        Column column = pTableDest.Columns[pColumnName];
         if (column != null)
         {
             constraint = column.DefaultConstraint;
@@ -338,7 +335,7 @@ public partial class CCOPYDATABASE : IDisposable
     {
         IEnumerator enumerator = null;
         IDisposable disposable;
-        Microsoft.SqlServer.Management.Smo.Column current = null;
+        Column current = null;
         enumerator = pColumns.GetEnumerator();
         try
         {
@@ -363,9 +360,9 @@ public partial class CCOPYDATABASE : IDisposable
         return 0;
     }
 
-    private unsafe void SetErrorMsg( short nCode,  FAILINFO* pFail)
+    private unsafe void SetErrorMsg(short nCode, FAILINFO* pFail)
     {
-        SetErrorMsg( nCode,  pFail,  "");
+        SetErrorMsg(nCode, pFail, "");
     }
 
     protected virtual void Dispose(bool bDisposing)
@@ -383,9 +380,9 @@ public partial class CCOPYDATABASE : IDisposable
         GC.SuppressFinalize(this);
     }
 
-    private Microsoft.SqlServer.Management.Smo.Server mpServerSrc;
-    private Microsoft.SqlServer.Management.Smo.Database mpDatabaseSrc;
-    private Microsoft.SqlServer.Management.Smo.Database mpDatabaseDest;
-    private List<Microsoft.SqlServer.Management.Smo.Table> mpTables;
+    private Server mpServerSrc;
+    private Database mpDatabaseSrc;
+    private Database mpDatabaseDest;
+    private List<Table> mpTables;
     private unsafe CSYNCMEMORYPROCESS* mpSyncMemoryProcess;
 }
