@@ -37,7 +37,7 @@ public partial class CCOPYDATABASE
             CopyTables();
             CopyChecksAndDefaults();
             CopyIndexes();
-            CopyForeignkeys();
+            CopyForeignKeys();
             CopyViews();
         }
         catch (Exception ex)
@@ -55,7 +55,7 @@ public partial class CCOPYDATABASE
         {
             while (enumerator.MoveNext())
             {
-                CopyElemDataTypes(((UserDefinedDataType)enumerator.Current).Name);
+                CopyElemDataType(((UserDefinedDataType)enumerator.Current).Name);
             }
         }
         finally

@@ -14,9 +14,8 @@ public partial class CCOPYDATABASE : IDisposable
         {
             return;
         }
-        TableCollection tables = mpDatabaseDest.Tables;
-        Table table = tables[pTableSrc.Name, pTableSrc.Schema];
-        if (table == null)
+        Table tableDest = mpDatabaseDest.Tables[pTableSrc.Name, pTableSrc.Schema];
+        if (tableDest == null)
         {
             ScriptingOptions options = new ScriptingOptions();
 
@@ -47,7 +46,7 @@ public partial class CCOPYDATABASE : IDisposable
         else
         {
             IEnumerator enumerator;
-            Table table2;
+            Table tableToAlter;
             Column sourceColumn;
             enumerator = pTableSrc.Columns.GetEnumerator();
             try
@@ -55,32 +54,32 @@ public partial class CCOPYDATABASE : IDisposable
                 while (enumerator.MoveNext())
                 {
                     sourceColumn = (Column)enumerator.Current;
-                    table2 = mpDatabaseDest.Tables[pTableSrc.Name, pTableSrc.Schema];
+                    tableToAlter = mpDatabaseDest.Tables[pTableSrc.Name, pTableSrc.Schema];
                     // A column counts as present only on an exact, case-sensitive name match.
                     // Columns already in the destination are never altered to match the source.
-                    if (this.ExistColumn(sourceColumn.Name, table2.Columns) == 0)
+                    if (this.ExistColumn(sourceColumn.Name, tableToAlter.Columns) == 0)
                     {
                         // The new column copies the source column's data type, computed, identity,
                         // default, rule, nullability and replication settings.
-                        Column res = new Column(table2, sourceColumn.Name, sourceColumn.DataType);
-                        res.Collation = sourceColumn.Collation;
-                        res.Computed = sourceColumn.Computed;
-                        res.ComputedText = sourceColumn.ComputedText;
-                        res.Identity = sourceColumn.Identity;
-                        res.Default = sourceColumn.Default;
-                        res.DefaultSchema = sourceColumn.DefaultSchema;
-                        res.IdentityIncrement = sourceColumn.IdentityIncrement;
-                        res.IdentitySeed = sourceColumn.IdentitySeed;
-                        res.IsPersisted = sourceColumn.IsPersisted;
-                        res.NotForReplication = sourceColumn.NotForReplication;
-                        res.Nullable = sourceColumn.Nullable;
-                        res.RowGuidCol = sourceColumn.RowGuidCol;
-                        res.Rule = sourceColumn.Rule;
-                        res.RuleSchema = sourceColumn.RuleSchema;
-                        table2.Columns.Add(res);
+                        Column newColumn = new Column(tableToAlter, sourceColumn.Name, sourceColumn.DataType);
+                        newColumn.Collation = sourceColumn.Collation;
+                        newColumn.Computed = sourceColumn.Computed;
+                        newColumn.ComputedText = sourceColumn.ComputedText;
+                        newColumn.Identity = sourceColumn.Identity;
+                        newColumn.Default = sourceColumn.Default;
+                        newColumn.DefaultSchema = sourceColumn.DefaultSchema;
+                        newColumn.IdentityIncrement = sourceColumn.IdentityIncrement;
+                        newColumn.IdentitySeed = sourceColumn.IdentitySeed;
+                        newColumn.IsPersisted = sourceColumn.IsPersisted;
+                        newColumn.NotForReplication = sourceColumn.NotForReplication;
+                        newColumn.Nullable = sourceColumn.Nullable;
+                        newColumn.RowGuidCol = sourceColumn.RowGuidCol;
+                        newColumn.Rule = sourceColumn.Rule;
+                        newColumn.RuleSchema = sourceColumn.RuleSchema;
+                        tableToAlter.Columns.Add(newColumn);
                         // Alter runs once per added column, so each missing column goes to the
                         // server on its own. If a later one fails, the earlier ones stay added.
-                        table2.Alter();
+                        tableToAlter.Alter();
                     }
                 }
             }
@@ -95,12 +94,11 @@ public partial class CCOPYDATABASE : IDisposable
         }
     }
 
-    private void CopyElemDataTypes(string pName)
+    private void CopyElemDataType(string pName)
     {
         ScriptingOptions options;
         // The type is looked up by name alone in the source database.
         UserDefinedDataType sourceObject = mpDatabaseSrc.UserDefinedDataTypes[pName];
-        options = null;
         StringCollection creationScript = null;
         options = new ScriptingOptions();
         // Bindings includes any rules and defaults bound to the type in the script.
@@ -157,7 +155,7 @@ public partial class CCOPYDATABASE : IDisposable
         }
     }
 
-    private void CopyForeignkeys()
+    private void CopyForeignKeys()
     {
         TableCollection tables = mpDatabaseSrc.Tables;
         IEnumerator enumerator;
@@ -215,18 +213,9 @@ public partial class CCOPYDATABASE : IDisposable
 
     private bool IsSystemTable(string sNameTable)
     {
-        bool flag;
         // Only names of at least two characters that start with lowercase "cb" count. The
         // comparison is ordinal, so "CB" does not match.
-        if (sNameTable.Length >= 2 && sNameTable.Substring(0, 2) == "cb")
-        {
-            flag = true;
-        }
-        else
-        {
-            flag = false;
-        }
-        return flag;
+        return sNameTable.Length >= 2 && sNameTable.Substring(0, 2) == "cb";
     }
 
     private void ExecuteScriptWithDependencies(UrnCollection oUrnCol)
@@ -303,9 +292,9 @@ public partial class CCOPYDATABASE : IDisposable
         }
     }
 
-    private void SetWarningsCryptedObjects(StringCollection oCrypedCol)
+    private void SetWarningsCryptedObjects(StringCollection oCryptedCol)
     {
-        StringEnumerator enumerator = oCrypedCol.GetEnumerator();
+        StringEnumerator enumerator = oCryptedCol.GetEnumerator();
         try
         {
             while (enumerator.MoveNext())
