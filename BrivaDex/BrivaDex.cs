@@ -47,12 +47,12 @@ namespace BrivaDex
 		//Convert an byte array to hexadecimal format
 		string ToHex(byte[] data)
 		{
-			StringBuilder lis = new StringBuilder();
+			StringBuilder hex = new StringBuilder();
 			for (int i = 0; i < data.Length; i++)
 			{
-				lis.AppendFormat("{0:X2}", data[i]);
+				hex.AppendFormat("{0:X2}", data[i]);
 			}
-			return lis.ToString();
+			return hex.ToString();
 		}
     }
 	#endregion
@@ -257,7 +257,7 @@ namespace BrivaDex
 				
 				// Http calls.
 				HttpWebRequest WebReq = null;
-				Stream PostData = null;
+				Stream RequestStream = null;
 				byte[] ByteArray = null;
 
 				// Create the request object.
@@ -276,8 +276,8 @@ namespace BrivaDex
 				WebReq.ContentLength = ByteArray.Length;
 	
 				//Get Request Stream and write data
-				PostData = WebReq.GetRequestStream();
-				PostData.Write(ByteArray, 0, ByteArray.Length);
+				RequestStream = WebReq.GetRequestStream();
+				RequestStream.Write(ByteArray, 0, ByteArray.Length);
 	
 				// Get response
 				using HttpWebResponse WebResp = ((HttpWebResponse)WebReq.GetResponse());
@@ -285,8 +285,8 @@ namespace BrivaDex
 				var returnvalue = Reader.ReadToEnd();
 				
 				// Finalize.
-				PostData.Close();
-				PostData = null;
+				RequestStream.Close();
+				RequestStream = null;
 				WebReq = null;
 				LCPenc = null;
 				
