@@ -210,7 +210,7 @@ public class DefaultConstraint : Constraint
 
 public class Database
 {
-    private const string N = @"\[([^\]]+)\]", R = N + @"\." + N;
+    private const string NamePattern = @"\[([^\]]+)\]", RefPattern = NamePattern + @"\." + NamePattern;
     private const string BuiltInType = @"^(bit|tinyint|smallint|int|bigint|decimal|numeric|money|float|real|date|time|datetime2?|char|varchar|nchar|nvarchar|binary|varbinary|text|ntext|uniqueidentifier|xml)(\((\d+|max)(, ?\d+)?\))?$";
 
     public Database(Server parent, string name) { }
@@ -230,27 +230,27 @@ public class Database
     private void Execute(string sql)
     {
         string[] g, e;
-        if (Is(sql, $@"^IF (OBJECT|TYPE)_ID\(N'{R}'\) IS NULL (.+)$", out g))
+        if (Is(sql, $@"^IF (OBJECT|TYPE)_ID\(N'{RefPattern}'\) IS NULL (.+)$", out g))
         {
             if (Find(g[2], g[3], g[1] == "TYPE" ? UserDefinedDataTypes : Objects()) == null)
             {
                 Execute(g[4]);
             }
         }
-        else if (Is(sql, $@"^CREATE TYPE {R} FROM (.+?)( NOT NULL)?$", out g))
+        else if (Is(sql, $@"^CREATE TYPE {RefPattern} FROM (.+?)( NOT NULL)?$", out g))
         {
             UserDefinedDataTypes.Add(New(new UserDefinedDataType(this, g[1], g[2], Type(g[3]) + g[4]), UserDefinedDataTypes));
         }
-        else if (Is(sql, $@"^CREATE TABLE {R} \((.+)\)$", out g))
+        else if (Is(sql, $@"^CREATE TABLE {RefPattern} \((.+)\)$", out g))
         {
             Table table = new Table(this, g[1], g[2]);
             foreach (string part in Split(g[3]))
             {
-                if (Is(part, $@"^CONSTRAINT {N} PRIMARY KEY \((.+)\)$", out e))
+                if (Is(part, $@"^CONSTRAINT {NamePattern} PRIMARY KEY \((.+)\)$", out e))
                 {
                     table.PrimaryKey = New(new Index(table, e[1], Columns(table, e[2])), Objects());
                 }
-                else if (Is(part, $@"^INDEX {N} \((.+)\)$", out e))
+                else if (Is(part, $@"^INDEX {NamePattern} \((.+)\)$", out e))
                 {
                     table.Indexes.Add(New(new Index(table, e[1], Columns(table, e[2])), table.Indexes));
                 }
@@ -261,10 +261,10 @@ public class Database
             }
             Tables.Add(New(table, Objects()));
         }
-        else if (Is(sql, $@"^ALTER TABLE {R} ADD (.+)$", out g))
+        else if (Is(sql, $@"^ALTER TABLE {RefPattern} ADD (.+)$", out g))
         {
             Table table = TableOf(g[1], g[2]);
-            if (!Is(g[3], $@"^CONSTRAINT {N} (CHECK \(.+\)|FOREIGN KEY \((.+?)\) REFERENCES {R} \((.+)\)|DEFAULT \((.+)\) FOR {N})$", out e))
+            if (!Is(g[3], $@"^CONSTRAINT {NamePattern} (CHECK \(.+\)|FOREIGN KEY \((.+?)\) REFERENCES {RefPattern} \((.+)\)|DEFAULT \((.+)\) FOR {NamePattern})$", out e))
             {
                 table.Columns.Add(New(ColumnOf(table, g[3]), table.Columns));
             }
@@ -288,14 +288,14 @@ public class Database
                 table.Checks.Add(New(new Check(table, e[1], e[2]), Objects()));
             }
         }
-        else if (Is(sql, $@"^CREATE INDEX {N} ON {R} \((.+)\)$", out g))
+        else if (Is(sql, $@"^CREATE INDEX {NamePattern} ON {RefPattern} \((.+)\)$", out g))
         {
             Table table = TableOf(g[2], g[3]);
             table.Indexes.Add(New(new Index(table, g[1], Columns(table, g[4])), table.Indexes));
         }
-        else if (Is(sql, $@"^CREATE VIEW {R}( WITH ENCRYPTION)? AS (.+)$", out g))
+        else if (Is(sql, $@"^CREATE VIEW {RefPattern}( WITH ENCRYPTION)? AS (.+)$", out g))
         {
-            foreach (Match name in Regex.Matches(g[4], R))
+            foreach (Match name in Regex.Matches(g[4], RefPattern))
             {
                 if (Find(name.Groups[1].Value, name.Groups[2].Value, Tables.Concat<SmoObject>(Views)) == null)
                 {
@@ -314,7 +314,7 @@ public class Database
     internal IEnumerable<SmoObject> References(SmoObject item)
     {
         IEnumerable<SmoObject> named = Tables.Concat<SmoObject>(Views).Concat(UserDefinedDataTypes);
-        return Regex.Matches(item.CreateText(new ScriptingOptions()), R)
+        return Regex.Matches(item.CreateText(new ScriptingOptions()), RefPattern)
             .Select(m => Find(m.Groups[1].Value, m.Groups[2].Value, named))
             .Where(o => o != null && o != item);
     }
@@ -348,7 +348,7 @@ public class Database
 
     private static string Columns(Table table, string list)
     {
-        foreach (Match name in Regex.Matches(list, N))
+        foreach (Match name in Regex.Matches(list, NamePattern))
         {
             if (table.Columns[name.Groups[1].Value] == null)
             {
@@ -360,7 +360,7 @@ public class Database
 
     private Column ColumnOf(Table table, string definition)
     {
-        if (!Is(definition, $@"^{N} (.+?)( IDENTITY\((\d+), ?(\d+)\))?( NOT NULL| NULL)?$", out string[] g))
+        if (!Is(definition, $@"^{NamePattern} (.+?)( IDENTITY\((\d+), ?(\d+)\))?( NOT NULL| NULL)?$", out string[] g))
         {
             throw new InvalidOperationException("Incorrect syntax: " + definition);
         }
@@ -375,7 +375,7 @@ public class Database
     // A built-in type, or a user-defined one written [schema].[name].
     private string Type(string type)
     {
-        if (Is(type, $"^{R}$", out string[] g) ? UserDefinedDataTypes[g[2], g[1]] == null : !Regex.IsMatch(type, BuiltInType, RegexOptions.IgnoreCase))
+        if (Is(type, $"^{RefPattern}$", out string[] g) ? UserDefinedDataTypes[g[2], g[1]] == null : !Regex.IsMatch(type, BuiltInType, RegexOptions.IgnoreCase))
         {
             throw new InvalidOperationException($"Cannot find data type {type}.");
         }
